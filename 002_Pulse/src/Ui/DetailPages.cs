@@ -61,7 +61,7 @@ public sealed class HealthPage : PageBase
             _alertsAt = d.Now;
             var rows = App.Data.RecentAlerts(12);
             _alerts.SetRows(rows.Select(a => new[] { Fmt.Local(a.Ts).ToString("d MMM HH:mm"), a.Title, a.Message }).ToArray(),
-                paint: (r, c) => c == 1 ? Kit.Status(rows[r].Severity) : c == 0 ? Kit.Dim : Kit.Fg,
+                color: (r, c) => c == 1 ? Kit.Status(rows[r].Severity) : c == 0 ? Kit.Dim : Kit.Fg,
                 empty: "No alerts have been raised.");
         }
     }

@@ -76,10 +76,10 @@ public sealed class LicencePage : PageBase
 	{
 		var s = Licensing.Status;
 		_state.Text = Licensing.ShortLabel(s);
-		_state.Foreground = s.State == LicenceState.Active ? Kit.Good : s.CanRun ? Kit.Accent : Kit.Watch;
+		_state.Foreground = s.State == LicenceState.Licensed ? Kit.Good : s.CanRun ? Kit.Accent : Kit.Watch;
 		_message.Text = s.State == LicenceState.Trial
 			? "Everything is unlocked during the trial. After it ends, live monitoring carries on and the health report, longer history and alerts wait for a licence."
-			: s.State == LicenceState.Expired
+			: s.State == LicenceState.TrialExpired
 				? "The trial has ended. Live monitoring still works. Enter a licence key to bring back the health report, longer history and alerts."
 				: s.Message;
 

@@ -178,7 +178,7 @@ public sealed class OverviewPage : PageBase
             new[] { "Memory", Fmt.Mb(s.MemTotalMb) }, new[] { "Windows", s.Os },
             new[] { "Running for", Fmt.Span(TimeSpan.FromSeconds(Math.Max(0, s.Ts - s.BootTs))) },
             new[] { "Started", Fmt.Local(s.BootTs).ToString("ddd d MMM, HH:mm") },
-        }, paint: (_, c) => c == 0 ? Kit.Dim : Kit.Fg, empty: "Nothing to show yet.");
+        }, color: (_, c) => c == 0 ? Kit.Dim : Kit.Fg, empty: "Nothing to show yet.");
     }
 
 }

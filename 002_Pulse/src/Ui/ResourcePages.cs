@@ -77,7 +77,7 @@ public sealed class DisksPage : PageBase
                 var head = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
                 DockPanel.SetDock(pct, Dock.Right);
                 head.Children.Add(pct);
-                head.Children.Add(Kit.T(drv.Label == "" ? drv.Name : $"{drv.Name}  {drv.Label}", 13.5, null, semi: true));
+                head.Children.Add(Kit.T(drv.Label == "" ? drv.Name : $"{drv.Name}  {drv.Label}", 13.5, null, bold: true));
                 var m = new Meter(10);
                 var row = Kit.Stack(0, head, m);
                 row.Margin = new Thickness(0, 0, 0, 14);
@@ -116,7 +116,7 @@ public sealed class GpuPage : PageBase
 {
     public override string Title => "Graphics card";
     private readonly StackPanel _body;
-    private readonly TextBlock _name = Kit.T("", 15, semi: true);
+    private readonly TextBlock _name = Kit.T("", 15, bold: true);
     private readonly Stat _load = new("Load", 24), _temp = new("Temperature", 24), _mem = new("Video memory", 24), _fan = new("Fan", 24);
     private readonly LineChart _chart = Charts.Percent(170), _tempChart = Charts.Degrees(150);
     private readonly TextBlock _none = Kit.T("Pulse could not find a graphics card that reports sensors on this PC. Basic display adapters and some older cards do not expose load or temperature.", 13, Kit.Dim, wrap: true);

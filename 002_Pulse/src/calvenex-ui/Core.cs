@@ -64,13 +64,14 @@ public static class Kit
 
     // Widgets
     public static System.Windows.Controls.TextBlock T(string text, double size = 13,
-        System.Windows.Media.Brush fg = null, bool bold = false, bool wrap = false)
+        System.Windows.Media.Brush fg = null, bool bold = false, bool wrap = false, bool italic = false)
         => new()
         {
             Text = text,
             FontSize = size,
             Foreground = fg ?? Fg,
             FontWeight = bold ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal,
+            FontStyle = italic ? System.Windows.FontStyles.Italic : System.Windows.FontStyles.Normal,
             TextTrimming = wrap ? System.Windows.TextTrimming.None : System.Windows.TextTrimming.CharacterEllipsis,
             TextWrapping = wrap ? System.Windows.TextWrapping.Wrap : System.Windows.TextWrapping.NoWrap
         };
