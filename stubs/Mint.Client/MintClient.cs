@@ -38,9 +38,9 @@ public sealed class MintClient(MintOptions options)
 		{
 			File.WriteAllText(file, today.ToString("O"));
 		}
-		// A start that can't be read counts as long ago: the trial is over.
+		// A start that can't be read counts as long ago, and one after today as a clock set back: the trial is over.
 		var start = DateOnly.TryParseExact(File.ReadAllText(file).Trim(), "O", out var day) ? day : DateOnly.MinValue;
-		int left = options.TrialDays - Math.Max(0, today.DayNumber - start.DayNumber);
+		int left = today < start ? 0 : options.TrialDays - (today.DayNumber - start.DayNumber);
 		// Nothing here can verify a licence file, so one that lies in the folder is rejected.
 		bool rejected = Directory.EnumerateFiles(options.DataDirectory, "licence*").Any();
 		return left > 0
