@@ -45,12 +45,13 @@ internal class Program
 
 				existingTask = ts.FindTask(HardwareMonitorService.ScheduledTaskName);
 				existingTask!.Run();
+				Log.Information("Install complete");
 			}
 			catch (Exception ex)
 			{
-				Log.Error(ex, "");
+				Log.Error(ex, "Install failed");
+				Environment.ExitCode = 1;
 			}
-			Log.Information("Install complete");
 		}
 		else if (args.Contains("--uninstall", StringComparer.InvariantCultureIgnoreCase))
 		{
@@ -61,12 +62,13 @@ internal class Program
 				var existingTask = ts.FindTask(HardwareMonitorService.ScheduledTaskName);
 				existingTask?.Stop();
 				ts.RootFolder.DeleteTask(HardwareMonitorService.ScheduledTaskName, exceptionOnNotExists: false);
+				Log.Information("Uninstall complete");
 			}
 			catch (Exception ex)
 			{
-				Log.Error(ex, "");
+				Log.Error(ex, "Uninstall failed");
+				Environment.ExitCode = 1;
 			}
-			Log.Information("Uninstall complete");
 		}
 		else
 		{
@@ -101,7 +103,8 @@ internal class Program
 			}
 			catch (Exception ex)
 			{
-				Log.Error(ex, "");
+				Log.Error(ex, "Serving failed");
+				Environment.ExitCode = 1;
 			}
 		}
 
