@@ -15,13 +15,13 @@ public static class Paths
     {
         var dir = new DirectoryInfo(DataDir);
         if (!dir.Exists) dir.Create();
-        // The tray, the UI and the invoking user need to read and write the database; let local users modify files here.
+        // The tray, the UI and the invoking user need to read and write the database; let local users read and write files here, not delete them.
         try
         {
             var acl = dir.GetAccessControl();
             acl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
                 new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null),
-                System.Security.AccessControl.FileSystemRights.Modify,
+                System.Security.AccessControl.FileSystemRights.Read | System.Security.AccessControl.FileSystemRights.Write,
                 System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit,
                 System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
             dir.SetAccessControl(acl);

@@ -70,11 +70,11 @@ public sealed class Recorder(string mode)
         long bucket = s.Ts / RawBucketSec;
         if (_rawBucket != 0 && bucket != _rawBucket) FlushRaw();
         _rawBucket = bucket;
-        Accumulate(s);
 
         long pb = s.Ts / ProcBucketSec;
         if (_procBucket != 0 && pb != _procBucket) FlushProcs();
         _procBucket = pb;
+        Accumulate(s);
 
         long minute = s.Ts / 60;
         if (minute != _minute)
