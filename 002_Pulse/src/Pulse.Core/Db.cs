@@ -64,7 +64,7 @@ CREATE TABLE IF NOT EXISTS boots (boot_ts INTEGER PRIMARY KEY);");
         for (int i = 0; i < values.Length; i++)
         {
             sb.Append(", @v").Append(i);
-            args.Add(("@v" + i, values[i] is double d && !double.IsNaN(d) ? d : (object?)null));
+            args.Add(("@v" + i, values[i] is double d && !double.IsNaN(d) ? d : null));
         }
         sb.Append(')');
         Exec(sb.ToString(), args.ToArray());

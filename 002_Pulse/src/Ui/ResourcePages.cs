@@ -133,7 +133,7 @@ public sealed class GpuPage : PageBase
     public override void Update(LiveData d)
     {
         var g = d.Snap?.Gpu;
-        ((UIElement)((StackPanel)Content!).Children[0]).Visibility = g == null ? Visibility.Visible : Visibility.Collapsed;
+        ((StackPanel)Content!).Children[0].Visibility = g == null ? Visibility.Visible : Visibility.Collapsed;
         _body.Visibility = g == null ? Visibility.Collapsed : Visibility.Visible;
         if (g == null) return;
         var r = d.Recent;

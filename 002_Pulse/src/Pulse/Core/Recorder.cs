@@ -98,7 +98,7 @@ public sealed class Recorder(string mode)
         var v = Col.FromSnapshot(s);
         for (int c = 0; c < v.Length; c++)
         {
-            if ((double?)v[c] is not double d || double.IsNaN(d)) continue;
+            if (v[c] is not double d || double.IsNaN(d)) continue;
             _sum[c] += d;
             _max[c] = _n[c] == 0 ? d : Math.Max(_max[c], d);
             _n[c]++;

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Pulse.Core;
-using WContrast = System.Windows.Media.Brush;
 
 namespace Pulse.Ui;
 
@@ -155,7 +154,7 @@ public sealed class HistoryPage : PageBase
             Add("Graphics card temperature", 11, 12, v => Fmt.Temp(v));
             Add("Download speed", 18, 18, v => Fmt.Rate(v));
             Add("Upload speed", 19, 19, v => Fmt.Rate(v));
-            _peaks.SetRows(rows, (_, c) => c == 2 ? Kit.Fg : (WContrast?)null, "No recordings in this period yet.");
+            _peaks.SetRows(rows, (_, c) => c == 2 ? Kit.Fg : null, "No recordings in this period yet.");
         }
         catch (Exception ex) { Log.Write("History: " + ex.Message); }
         finally { _loading = false; }
