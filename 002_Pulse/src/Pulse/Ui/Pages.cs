@@ -399,8 +399,8 @@ public sealed class SettingsPage : PageBase
     {
         try
         {
-            string installDir = System.IO.Path.Combine(AppContext.BaseDirectory, "unins000.exe");
-            if (!System.IO.File.Exists(installDir)) return; // portable copy: the user can change this in Settings
+            string uninstaller = System.IO.Path.Combine(AppContext.BaseDirectory, "unins000.exe");
+            if (!System.IO.File.Exists(uninstaller)) return; // portable copy: the user can change this in Settings
             using var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Pulse");
             if (k.GetValue("AutostartSet") != null) return;
             k.SetValue("AutostartSet", 1);
