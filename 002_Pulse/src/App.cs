@@ -133,7 +133,7 @@ namespace Pulse
                 Now = now,
                 Snap = snap,
                 Recording = snap != null && now - snap.Ts < 10,
-                Recent = Data.GetSeries(0, now - 1800, now),
+                Recent = Data.GetSeries(Db.Raw, now - 1800, now),
                 Health = Data.GetState<HealthReport>("health")
             };
         }

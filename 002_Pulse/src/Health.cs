@@ -15,7 +15,7 @@ public static class Health
     public static HealthReport Compute(Db db, Snapshot now)
     {
         long to = Fmt.Now;
-        var day = db.GetSeries(1, to - 86400, to);
+        var day = db.GetSeries(Db.Minute, to - 86400, to);
         var procs = db.ProcSummary(to - 86400);
         var report = new HealthReport { Ts = to, HoursOfData = day.Count / 60.0 };
 
@@ -31,7 +31,7 @@ public static class Health
         report.Items.Add(DiskSpace(now));
         report.Items.Add(DiskHealth(now));
         report.Items.Add(DiskActivity(day, thin, window));
-        if (now.Gpu?.Temp != null || Valid(day, 12).Length > 0)
+        if (now.Gpu?.Temp != null || Valid(day, Col.GpuTempMax).Length > 0)
             report.Items.Add(GpuHeat(day, now, window));
         report.Items.Add(Uptime(db, now));
 
@@ -52,7 +52,7 @@ public static class Health
 
     private static HealthItem CpuLoad(SeriesData day, List<ProcHistory> procs, bool thin, string window)
     {
-        double[] v = Valid(day, 0);
+        double[] v = Valid(day, Col.Cpu);
         if (thin || v.Length == 0)
             return Item("cpu", "Processor load", Unknown, "Still collecting data.",
                 "Pulse needs about 15 minutes of recordings before it can judge this.");
@@ -60,7 +60,7 @@ public static class Health
         double hot = Share(v, 85);
         int status = hot > 0.5 ? Problem : hot > 0.2 ? Watch : Ok;
 
-        string summary = $"Average {v.Average():0}% over {window}, peak {Valid(day, 1).DefaultIfEmpty(0).Max():0}%.";
+        string summary = $"Average {v.Average():0}% over {window}, peak {Valid(day, Col.CpuMax).DefaultIfEmpty(0).Max():0}%.";
         string detail = status == Ok
             ? "The processor has plenty of headroom."
             : "The processor ran above 85% for " + Fmt.Hours(Hours(v, 85)) + ". That is sustained heavy load.";
@@ -74,7 +74,7 @@ public static class Health
 
     private static HealthItem CpuHeat(SeriesData day, Snapshot now, bool thin, string window)
     {
-        double[] v = Valid(day, 3);
+        double[] v = Valid(day, Col.CpuTempMax);
         if (v.Length == 0)
         {
             if (now.CpuTemp == null)
@@ -110,7 +110,7 @@ public static class Health
 
     private static HealthItem Memory(SeriesData day, Snapshot now, bool thin, string window)
     {
-        double[] v = Valid(day, 6);
+        double[] v = Valid(day, Col.MemPctMax);
         string total = Fmt.Mb(now.MemTotalMb);
 
         if (thin || v.Length == 0)
@@ -127,7 +127,7 @@ public static class Health
         // start refusing to open outright.
         if (now.CommitPct >= 92) status = Problem;
 
-        string summary = $"Average {Valid(day, 5).Average():0}% of {total} in use over {window}, peak {v.Max():0}%.";
+        string summary = $"Average {Valid(day, Col.MemPct).Average():0}% of {total} in use over {window}, peak {v.Max():0}%.";
         string detail = status == Ok
             ? "There is enough free memory."
             : "Memory was above 90% for " + Fmt.Hours(Hours(v, 90)) +
@@ -256,7 +256,7 @@ public static class Health
 
     private static HealthItem DiskActivity(SeriesData day, bool thin, string window)
     {
-        double[] v = Valid(day, 16);
+        double[] v = Valid(day, Col.DiskActive);
         if (thin || v.Length == 0)
             return Item("diskbusy", "Disk activity", Unknown, "Still collecting data.", "");
 
@@ -274,7 +274,7 @@ public static class Health
 
     private static HealthItem GpuHeat(SeriesData day, Snapshot now, string window)
     {
-        double[] v = Valid(day, 12);
+        double[] v = Valid(day, Col.GpuTempMax);
         if (v.Length == 0) v = new[] { now.Gpu?.Temp ?? 0 };
 
         double veryHot = Hours(v, 95), hot = Hours(v, 85);

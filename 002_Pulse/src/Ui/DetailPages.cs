@@ -157,11 +157,11 @@ public sealed class CpuPage : PageBase
             _coreRows[i].Pct.Text = Fmt.Pct(s.CoreLoads[i]);
         }
 
-        _chart.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Load", Kit.Accent, r.Count > 0 ? r[0] : Array.Empty<double>(), fill: true));
+        _chart.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Load", Kit.Accent, r.Count > 0 ? r[Col.Cpu] : Array.Empty<double>(), fill: true));
 
-        bool hasTemp = r.Count > 0 && r[2].Any(v => !double.IsNaN(v));
+        bool hasTemp = r.Count > 0 && r[Col.CpuTemp].Any(v => !double.IsNaN(v));
         _tempCard.Visibility = hasTemp ? Visibility.Visible : Visibility.Collapsed;
-        if (hasTemp) _tempChart.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Processor", Kit.Orange, r[2], fill: true));
+        if (hasTemp) _tempChart.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Processor", Kit.Orange, r[Col.CpuTemp], fill: true));
 
         _procs.SetRows(Charts.ProcRows(s.TopCpu, byMemory: false), empty: "Nothing is using the processor.");
     }

@@ -143,31 +143,31 @@ public sealed class OverviewPage : PageBase
         }
 
         _cpu.Set(Fmt.Pct(s.Cpu), s.CpuMhz is { } mhz ? $"{mhz / 1000:0.00} GHz · {s.ProcCount} programs running" : $"{s.ProcCount} programs running", s.Cpu >= 90 ? Kit.Bad : null);
-        _cpu.Trend(r, d.Now, Kit.Accent, r.Count > 0 ? r[0] : Array.Empty<double>(), 100);
+        _cpu.Trend(r, d.Now, Kit.Accent, r.Count > 0 ? r[Col.Cpu] : Array.Empty<double>(), 100);
 
         _temp.Set(Fmt.Temp(s.CpuTemp), s.CpuTemp is >= 85 ? "Running hot" : s.CpuTemp is >= 75 ? "Warm" : s.CpuTemp is null ? "No sensor reading (see Sensors)" : "Normal",
             s.CpuTemp is >= 85 ? Kit.Bad : s.CpuTemp >= 75 ? Kit.Watch : null);
-        _temp.Trend(r, d.Now, Kit.Orange, r.Count > 0 ? r[2] : Array.Empty<double>(), 100);
+        _temp.Trend(r, d.Now, Kit.Orange, r.Count > 0 ? r[Col.CpuTemp] : Array.Empty<double>(), 100);
 
         _mem.Set(Fmt.Pct(s.MemPct), $"{Fmt.Mb(s.MemUsedMb)} of {Fmt.Mb(s.MemTotalMb)} in use", s.MemPct >= 90 ? Kit.Bad : null);
-        _mem.Trend(r, d.Now, Kit.Blue, r.Count > 0 ? r[5] : Array.Empty<double>(), 100);
+        _mem.Trend(r, d.Now, Kit.Blue, r.Count > 0 ? r[Col.MemPct] : Array.Empty<double>(), 100);
 
         _disk.Set(Fmt.Pct(s.DiskActivePct), $"Read {Fmt.Rate(s.DiskReadBps)} · Write {Fmt.Rate(s.DiskWriteBps)}");
-        _disk.Trend(r, d.Now, Kit.Purple, r.Count > 0 ? r[16] : Array.Empty<double>(), 100);
+        _disk.Trend(r, d.Now, Kit.Purple, r.Count > 0 ? r[Col.DiskActive] : Array.Empty<double>(), 100);
 
         if (s.Gpu is { } g)
         {
             _gpu.Set(g.Load is { } l ? Fmt.Pct(l) : Fmt.Temp(g.Temp), string.Join(" · ", new[] { g.Temp is null || g.Load is null ? null : Fmt.Temp(g.Temp), g.Name }.Where(x => x != null)));
-            _gpu.Trend(r, d.Now, Kit.Good, r.Count > 0 ? r[9] : Array.Empty<double>(), 100);
+            _gpu.Trend(r, d.Now, Kit.Good, r.Count > 0 ? r[Col.GpuLoad] : Array.Empty<double>(), 100);
         }
         else { _gpu.Set("–", "No graphics card sensors found"); }
 
         _net.Set($"↓ {Fmt.Rate(s.NetDownBps)}", $"↑ {Fmt.Rate(s.NetUpBps)}");
-        _net.Trend(r, d.Now, Kit.Blue, r.Count > 0 ? r[18] : Array.Empty<double>());
+        _net.Trend(r, d.Now, Kit.Blue, r.Count > 0 ? r[Col.NetDown] : Array.Empty<double>());
 
         _chart.Set(r.Ts, d.Now - 1800, d.Now,
-            Charts.S("Processor", Kit.Accent, r.Count > 0 ? r[0] : Array.Empty<double>(), fill: true),
-            Charts.S("Memory", Kit.Blue, r.Count > 0 ? r[5] : Array.Empty<double>()));
+            Charts.S("Processor", Kit.Accent, r.Count > 0 ? r[Col.Cpu] : Array.Empty<double>(), fill: true),
+            Charts.S("Memory", Kit.Blue, r.Count > 0 ? r[Col.MemPct] : Array.Empty<double>()));
 
         _procs.SetRows(Charts.ProcRows(s.TopCpu.Take(7), byMemory: false), empty: "Nothing is using the processor.");
 

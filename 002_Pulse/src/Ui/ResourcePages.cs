@@ -33,7 +33,7 @@ public sealed class MemoryPage : PageBase
         _free.Set(Fmt.Mb(s.MemTotalMb - s.MemUsedMb), "free for programs to use", null);
         _commit.Set(Fmt.Pct(s.CommitPct), $"{Fmt.Mb(s.CommitUsedMb)} of {Fmt.Mb(s.CommitLimitMb)} limit", s.CommitPct >= 90 ? Kit.Bad : null);
         _meter.Set(s.MemPct);
-        _chart.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("In use", Kit.Blue, r.Count > 0 ? r[5] : Array.Empty<double>(), true), Charts.S("Committed", Kit.Purple, r.Count > 0 ? r[8] : Array.Empty<double>()));
+        _chart.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("In use", Kit.Blue, r.Count > 0 ? r[Col.MemPct] : Array.Empty<double>(), true), Charts.S("Committed", Kit.Purple, r.Count > 0 ? r[Col.CommitPct] : Array.Empty<double>()));
         _procs.SetRows(s.TopMem.Select(p => new[] { p.Count > 1 ? $"{p.Name} ({p.Count})" : p.Name, Fmt.Mb(p.MemMb), (s.MemTotalMb > 0 ? p.MemMb / s.MemTotalMb * 100 : 0).ToString("0.0") + "%" }).ToArray(),
             null, "Nothing to show yet.");
     }
@@ -107,8 +107,8 @@ public sealed class DisksPage : PageBase
         _active.Set(Fmt.Pct(s.DiskActivePct), "of the time", s.DiskActivePct >= 90 ? Kit.Watch : null);
         _read.Set(Fmt.Rate(s.DiskReadBps));
         _write.Set(Fmt.Rate(s.DiskWriteBps));
-        _io.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Read", Kit.Blue, r.Count > 0 ? r[14] : Array.Empty<double>()), Charts.S("Write", Kit.Orange, r.Count > 0 ? r[15] : Array.Empty<double>()));
-        _busy.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Busy", Kit.Purple, r.Count > 0 ? r[16] : Array.Empty<double>(), true));
+        _io.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Read", Kit.Blue, r.Count > 0 ? r[Col.DiskRead] : Array.Empty<double>()), Charts.S("Write", Kit.Orange, r.Count > 0 ? r[Col.DiskWrite] : Array.Empty<double>()));
+        _busy.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Busy", Kit.Purple, r.Count > 0 ? r[Col.DiskActive] : Array.Empty<double>(), true));
     }
 }
 
@@ -144,8 +144,8 @@ public sealed class GpuPage : PageBase
         _mem.Set(Fmt.Pct(g.MemPct), g.MemUsedMb is double ? $"{Fmt.Mb(g.MemUsedMb)} of {Fmt.Mb(g.MemTotalMb)}" : null);
         _fan.Set(g.FanPct is double ? Fmt.Pct(g.FanPct) : g.FanRpm is double fr ? $"{fr:0} rpm" : "–",
             g.FanPct is { } && g.FanRpm is double rr ? $"{rr:0} rpm" : null);
-        _chart.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Load", Kit.Good, r.Count > 0 ? r[9] : Array.Empty<double>(), true), Charts.S("Video memory", Kit.Purple, r.Count > 0 ? r[13] : Array.Empty<double>()));
-        _tempChart.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Graphics card", Kit.Orange, r.Count > 0 ? r[11] : Array.Empty<double>(), true));
+        _chart.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Load", Kit.Good, r.Count > 0 ? r[Col.GpuLoad] : Array.Empty<double>(), true), Charts.S("Video memory", Kit.Purple, r.Count > 0 ? r[Col.GpuMemPct] : Array.Empty<double>()));
+        _tempChart.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Graphics card", Kit.Orange, r.Count > 0 ? r[Col.GpuTemp] : Array.Empty<double>(), true));
     }
 }
 
@@ -174,7 +174,7 @@ public sealed class NetworkPage : PageBase
         var r = d.Recent;
         _down.Set(Fmt.Rate(s.NetDownBps));
         _up.Set(Fmt.Rate(s.NetUpBps));
-        _chart.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Download", Kit.Blue, r.Count > 0 ? r[18] : Array.Empty<double>(), true), Charts.S("Upload", Kit.Orange, r.Count > 0 ? r[19] : Array.Empty<double>()));
+        _chart.Set(r.Ts, d.Now - 1800, d.Now, Charts.S("Download", Kit.Blue, r.Count > 0 ? r[Col.NetDown] : Array.Empty<double>(), true), Charts.S("Upload", Kit.Orange, r.Count > 0 ? r[Col.NetUp] : Array.Empty<double>()));
 
         if (d.Now - _dailyAt < 60) return;
         _dailyAt = d.Now;

@@ -81,8 +81,8 @@ public sealed class Recorder(string mode)
         {
             bool first = _minute == 0;
             _minute = minute;
-            _db.Rollup(1, 60, s.Ts);
-            _db.Rollup(2, 3600, s.Ts);
+            _db.Rollup(Db.Minute, 60, s.Ts);
+            _db.Rollup(Db.Hour, 3600, s.Ts);
             _cfg = _db.LoadSettings();
             if (first) _db.AddBoot(s.BootTs); else Alerts(s);
             if (minute % 5 == 0) _db.SetState("health", Health.Compute(_db, s));

@@ -21,11 +21,11 @@ public sealed class HistoryPage : PageBase
 
     private static readonly Range[] Ranges =
     {
-        new("1 hour",   0,        3_600,      0,   45),
-        new("24 hours", 1,        86_400,     0,   200),
-        new("7 days",   1,        604_800,    600, 1900),
-        new("30 days",  1,        2_592_000,  3600, 7500),
-        new("1 year",   2,        31_536_000, 21600, 45000),
+        new("1 hour",   Db.Raw,    3_600,      0,   45),
+        new("24 hours", Db.Minute, 86_400,     0,   200),
+        new("7 days",   Db.Minute, 604_800,    600, 1900),
+        new("30 days",  Db.Minute, 2_592_000,  3600, 7500),
+        new("1 year",   Db.Hour,   31_536_000, 21600, 45000),
     };
 
     private Range _range = Ranges[1];
@@ -98,42 +98,42 @@ public sealed class HistoryPage : PageBase
 
             foreach (var chart in new[] { _cpu, _temp, _mem, _disk, _net }) chart.GapSec = range.Gap;
 
-            double[] Col(int col) => s.Count > 0 ? s[col] : Array.Empty<double>();
-            _cpu.Set(s.Ts, from, now, new[] { Charts.S("Average", Kit.Accent, Col(0), true), Charts.S("Peak", Kit.Watch, Col(1)) });
+            double[] Column(int col) => s.Count > 0 ? s[col] : Array.Empty<double>();
+            _cpu.Set(s.Ts, from, now, new[] { Charts.S("Average", Kit.Accent, Column(Col.Cpu), true), Charts.S("Peak", Kit.Watch, Column(Col.CpuMax)) });
 
-            bool anyTemp = Col(3).Any(v => !double.IsNaN(v)) || Col(12).Any(v => !double.IsNaN(v));
+            bool anyTemp = Column(Col.CpuTempMax).Any(v => !double.IsNaN(v)) || Column(Col.GpuTempMax).Any(v => !double.IsNaN(v));
             _tempCard.Visibility = anyTemp ? Visibility.Visible : Visibility.Collapsed;
             _temp.Set(s.Ts, from, now, new[]
             {
-                Charts.S("Processor", Kit.Orange, Col(3)),
-                Charts.S("Graphics card", Kit.Good, Col(12)),
+                Charts.S("Processor", Kit.Orange, Column(Col.CpuTempMax)),
+                Charts.S("Graphics card", Kit.Good, Column(Col.GpuTempMax)),
             });
 
             _mem.Set(s.Ts, from, now, new[]
             {
-                Charts.S("In use", Kit.Blue, Col(5), true),
-                Charts.S("Peak", Kit.Watch, Col(6)),
-                Charts.S("Committed", Kit.Purple, Col(8)),
+                Charts.S("In use", Kit.Blue, Column(Col.MemPct), true),
+                Charts.S("Peak", Kit.Watch, Column(Col.MemPctMax)),
+                Charts.S("Committed", Kit.Purple, Column(Col.CommitPct)),
             });
 
             _disk.Set(s.Ts, from, now, new[]
             {
-                Charts.S("Busy", Kit.Purple, Col(16), true),
-                Charts.S("Peak", Kit.Watch, Col(17)),
+                Charts.S("Busy", Kit.Purple, Column(Col.DiskActive), true),
+                Charts.S("Peak", Kit.Watch, Column(Col.DiskActiveMax)),
             });
 
             _net.Set(s.Ts, from, now, new[]
             {
-                Charts.S("Download", Kit.Blue, Col(18), true),
-                Charts.S("Upload", Kit.Orange, Col(19)),
+                Charts.S("Download", Kit.Blue, Column(Col.NetDown), true),
+                Charts.S("Upload", Kit.Orange, Column(Col.NetUp)),
             });
 
             // Peaks table from the raw series.
             var rows = new List<string[]>();
             void Add(string label, int avgCol, int maxCol, Func<double, string> fmt)
             {
-                var avgs = Col(avgCol).Where(v => !double.IsNaN(v)).ToArray();
-                var maxes = Col(maxCol);
+                var avgs = Column(avgCol).Where(v => !double.IsNaN(v)).ToArray();
+                var maxes = Column(maxCol);
                 int best = -1;
                 for (int i = 0; i < maxes.Length; i++)
                     if (!double.IsNaN(maxes[i]) && (best < 0 || maxes[i] > maxes[best])) best = i;
@@ -146,14 +146,14 @@ public sealed class HistoryPage : PageBase
                     Fmt.Local(s.Ts[best]).ToString(range.Seconds > 86_400 ? "ddd d MMM HH:mm" : "HH:mm"),
                 });
             }
-            Add("Processor load", 0, 1, v => Fmt.Pct(v));
-            Add("Processor temperature", 2, 3, v => Fmt.Temp(v));
-            Add("Memory in use", 5, 6, v => Fmt.Pct(v));
-            Add("Disk activity", 16, 17, v => Fmt.Pct(v));
-            Add("Graphics card load", 9, 10, v => Fmt.Pct(v));
-            Add("Graphics card temperature", 11, 12, v => Fmt.Temp(v));
-            Add("Download speed", 18, 18, v => Fmt.Rate(v));
-            Add("Upload speed", 19, 19, v => Fmt.Rate(v));
+            Add("Processor load", Col.Cpu, Col.CpuMax, v => Fmt.Pct(v));
+            Add("Processor temperature", Col.CpuTemp, Col.CpuTempMax, v => Fmt.Temp(v));
+            Add("Memory in use", Col.MemPct, Col.MemPctMax, v => Fmt.Pct(v));
+            Add("Disk activity", Col.DiskActive, Col.DiskActiveMax, v => Fmt.Pct(v));
+            Add("Graphics card load", Col.GpuLoad, Col.GpuLoadMax, v => Fmt.Pct(v));
+            Add("Graphics card temperature", Col.GpuTemp, Col.GpuTempMax, v => Fmt.Temp(v));
+            Add("Download speed", Col.NetDown, Col.NetDown, v => Fmt.Rate(v));
+            Add("Upload speed", Col.NetUp, Col.NetUp, v => Fmt.Rate(v));
             _peaks.SetRows(rows, (_, c) => c == 2 ? Kit.Fg : null, "No recordings in this period yet.");
         }
         catch (Exception ex) { Log.Write("History: " + ex.Message); }
